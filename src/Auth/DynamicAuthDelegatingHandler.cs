@@ -1,4 +1,3 @@
-using TELTATRO.Common.Auth;
 using TELTATRO.Common.Configuration;
 using TELTATRO.Common.Http;
 using TELTATRO.Common.Logging;

@@ -2,7 +2,6 @@ using TELTATRO.Common.Http;
 using TELTATRO.Common.Logging;
 using TELTATRO.Common.OtherExtensions;
 using TELTATRO.MobileInfrastructure.Connectivity;
-using TELTATRO.MobileInfrastructure.Core.DomainModels.Settings;
 using TELTATRO.MobileInfrastructure.OfflineData;
 using TELTATRO.MobileInfrastructure.OfflineData.Commands;
 

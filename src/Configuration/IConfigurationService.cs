@@ -1,4 +1,3 @@
-using TELTATRO.Common.Network;
 using TELTATRO.Configuration.Core;
 using TELTATRO.MobileInfrastructure.OfflineData.Cache;
 using System.Text.Json;

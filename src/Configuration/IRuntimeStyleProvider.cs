@@ -1,7 +1,5 @@
-using TELTATRO.Common.Diagnostics;
 using TELTATRO.Common.Http;
 using TELTATRO.Common.Logging;
-using TELTATRO.Common.Services;
 using Microsoft.Maui.Controls;
 
 namespace TELTATRO.MobileInfrastructure.Configuration;

@@ -91,7 +91,8 @@ public class RuntimeHttpClientFactory : IRuntimeHttpClientFactory
         {
             ServiceName = clientName,
             ServiceAPIBaseURL = normalizedURL,
-            APIKey = apiKey
+            APIKey = apiKey,
+            AuthenticationType = authenticationType
         };
 
         // Reconfiguring a name overwrites the previous entry. Clients already handed out keep

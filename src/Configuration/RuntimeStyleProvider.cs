@@ -1,6 +1,5 @@
 using TELTATRO.Common.Logging;
 using TELTATRO.MobileInfrastructure.Configuration;
-using TELTATRO.MobileInfrastructure.Static;
 using Microsoft.Extensions.Options;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;

@@ -104,9 +104,9 @@ public sealed class PINAuthenticationProvider : IPINAuthenticationProvider
 		try
 		{
 			var refreshToken = await _secureStorage.GetAsync("refresh_token");
-			var deviceId = await _secureStorage.GetAsync("device_id");
+			var deviceId = await _secureStorage.GetAsync("DeviceCode");
 
-			// Without a stored refresh token and device_id no request is made, and the tokens
+			// Without a stored refresh token and a registered DeviceCode no request is made, and the tokens
 			// already stored stay as they are.
 			if (string.IsNullOrEmpty(refreshToken) || string.IsNullOrEmpty(deviceId))
 			{

@@ -1,4 +1,3 @@
-using TELTATRO.Common.DependencyInjection;
 
 namespace TELTATRO.MobileInfrastructure.Navigation
 {

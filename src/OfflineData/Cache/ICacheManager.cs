@@ -1,10 +1,7 @@
 using TELTATRO.MobileInfrastructure.OfflineData.Cache;
 using TELTATRO.MobileInfrastructure.OfflineData.Base;
-using TELTATRO.Common.Utils;
-using TELTATRO.Common.Errors;
 using TELTATRO.Common.Logging;
 using Microsoft.Extensions.Options;
-using TELTATRO.Data.Core.Utils;
 using TELTATRO.Data.Core;
 
 namespace TELTATRO.MobileInfrastructure.OfflineData.Cache;

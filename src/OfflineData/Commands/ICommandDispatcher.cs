@@ -1,11 +1,5 @@
 using TELTATRO.CQRS.Core.Base;
-using TELTATRO.CQRS.Core.Commanding;
-using TELTATRO.CQRS.Core.Dispatching;
-using TELTATRO.Common.Utils;
-using TELTATRO.Common.Auth;
-using TELTATRO.Common.Errors;
 using TELTATRO.Common.Logging;
-using TELTATRO.Common.Network;
 using TELTATRO.Common.Configuration;
 
 namespace TELTATRO.MobileInfrastructure.OfflineData.Commands;

@@ -1,13 +1,7 @@
 namespace TELTATRO.MobileInfrastructure.OfflineData.Commands;
 
-public interface IOfflineCommandQueue
+public partial interface IOfflineCommandQueue
 {
-    /// <summary>
-    /// Enqueues an HTTP command for offline processing
-    /// Returns the local work item ID that can be used to track this work item temporarily, before it is sent to the server and removed from the local queue
-    /// </summary>
-    Task<Guid> EnqueueHttpWork(string tenantCode, string httpClientName, string friendlyCommandName, string endpoint, string bodyJson, DateTime? processAfter = null);
-
     /// <summary>
     /// Gets commands that are ready for processing
     /// </summary>
@@ -36,5 +30,9 @@ public enum CommandProcessingStatus
 {
     Queued,
     Processing,
-    Failed
+    Failed,
+    /// <summary>
+    /// A second name of Failed: an item marked for retry is claimed again once it is due.
+    /// </summary>
+    FailedTemporarily = Failed
 }

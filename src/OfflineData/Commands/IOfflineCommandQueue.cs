@@ -3,7 +3,7 @@ namespace TELTATRO.MobileInfrastructure.OfflineData.Commands;
 /// <summary>
 /// Service interface for offline command queuing in SQLite storage.
 /// </summary>
-public interface IOfflineCommandQueue
+public partial interface IOfflineCommandQueue
 {
     /// <summary>
     /// Enqueues a generic HTTP work item for later processing.

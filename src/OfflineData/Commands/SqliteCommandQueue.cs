@@ -223,6 +223,104 @@ public class SqliteCommandQueue : SqliteStorageBase, IOfflineCommandQueue
     }
     
     /// <summary>
+    /// Takes the earliest ready item and saves it as Processing for this processor; the update only
+    /// succeeds while the row still has the status it was read with, so two processors never
+    /// claim the same item.
+    /// </summary>
+    public async Task<GenericHttpWorkItem?> GetNextAvailableHttpWork(string processorId)
+    {
+        var workItem = (await GetCommandsThatAreReadyForProcessing(1)).FirstOrDefault();
+        if (workItem == null)
+            return null;
+
+        var readStatus = workItem.Status;
+        if (!workItem.TryClaimForProcessing(processorId))
+            return null;
+
+        var claimed = await ExecuteWithRetry(async connection =>
+        {
+            using var cmd = connection.CreateCommand();
+            cmd.CommandText = "UPDATE HttpWorkItems SET Status = @status WHERE ID = @id AND Status = @readStatus";
+            cmd.Parameters.AddWithValue("@status", (int)workItem.Status);
+            cmd.Parameters.AddWithValue("@id", workItem.ID.ToString());
+            cmd.Parameters.AddWithValue("@readStatus", (int)readStatus);
+            return await cmd.ExecuteNonQueryAsync() == 1;
+        });
+
+        return claimed ? workItem : null;
+    }
+
+    /// <summary>
+    /// Sent items are deleted; there is no completed state.
+    /// </summary>
+    public Task MarkAsCompleted(Guid workItemId, string tenantCode) => Delete(workItemId);
+
+    public async Task UpdateStatus(Guid workItemId, string tenantCode, CommandProcessingStatus status, string? errorMessage = null, int minutesToRetry = default)
+    {
+        await ExecuteWithRetry(async connection =>
+        {
+            using var cmd = connection.CreateCommand();
+            cmd.CommandText = """
+                                          UPDATE HttpWorkItems
+                                          SET Status = @status,
+                                              LastError = @error,
+                                              DoNotSendBeforeDateTime = CASE WHEN @status = @failed THEN @retryAfter ELSE DoNotSendBeforeDateTime END
+                                          WHERE ID = @id AND TenantCode = @tenant
+                                          """;
+            cmd.Parameters.AddWithValue("@status", (int)status);
+            cmd.Parameters.AddWithValue("@error", errorMessage ?? (object)DBNull.Value);
+            cmd.Parameters.AddWithValue("@failed", (int)CommandProcessingStatus.Failed);
+            cmd.Parameters.AddWithValue("@retryAfter", DateTime.UtcNow.AddMinutes(minutesToRetry).ToString("O"));
+            cmd.Parameters.AddWithValue("@id", workItemId.ToString());
+            cmd.Parameters.AddWithValue("@tenant", tenantCode);
+
+            await cmd.ExecuteNonQueryAsync();
+            return true;
+        });
+    }
+
+    public async Task<Dictionary<string, int>> GetStatusCounts(string tenantCode)
+    {
+        return await ExecuteWithRetry(async connection =>
+        {
+            var counts = new Dictionary<string, int>();
+            using var cmd = connection.CreateCommand();
+            cmd.CommandText = "SELECT Status, COUNT(*) FROM HttpWorkItems WHERE TenantCode = @tenant GROUP BY Status";
+            cmd.Parameters.AddWithValue("@tenant", tenantCode);
+
+            using var reader = await cmd.ExecuteReaderAsync();
+            while (await reader.ReadAsync())
+            {
+                counts[((CommandProcessingStatus)reader.GetInt32(0)).ToString()] = reader.GetInt32(1);
+            }
+
+            return counts;
+        });
+    }
+
+    public Task<int> GetOutstandingCount() => GetPendingCount();
+
+    public async Task<IEnumerable<GenericHttpWorkItem>> GetOutstandingQueueItems(int take, int skip)
+    {
+        return await ExecuteWithRetry(async connection =>
+        {
+            var items = new List<GenericHttpWorkItem>();
+            using var cmd = connection.CreateCommand();
+            cmd.CommandText = "SELECT * FROM HttpWorkItems ORDER BY DateCreated LIMIT @take OFFSET @skip";
+            cmd.Parameters.AddWithValue("@take", take);
+            cmd.Parameters.AddWithValue("@skip", skip);
+
+            using var reader = await cmd.ExecuteReaderAsync();
+            while (await reader.ReadAsync())
+            {
+                items.Add(MapToWorkItem(reader));
+            }
+
+            return items;
+        });
+    }
+
+    /// <summary>
     /// Column reads go by name, so SELECT * column order does not matter; LastError is the only
     /// nullable column.
     /// </summary>

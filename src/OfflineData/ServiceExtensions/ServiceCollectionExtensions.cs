@@ -1,4 +1,3 @@
-using TELTATRO.CRUD.DataAccess.Abstractions;
 using TELTATRO.Data.Core;
 using TELTATRO.MobileInfrastructure.OfflineData.Cache;
 using TELTATRO.MobileInfrastructure.OfflineData.Commands;
