@@ -261,9 +261,9 @@ namespace TELTATRO.MobileInfrastructure.CommandProcessing
             {
                 workItem.MarkAsFailed(ex.Message, MinutesToDelayUntilNextSendAttempt);
 
-                // Retry time uses local time, two minutes ahead, e.g. a failure at 10:00 becomes
+                // Retry time is UTC, as the queue stores it, two minutes ahead, e.g. a failure at 10:00 becomes
                 // ready at 10:02.
-                await _offlineCommandQueue.UpdateForRetry(workItem.ID, DateTime.Now.AddMinutes(MinutesToDelayUntilNextSendAttempt), ex.GetBestRelevantMessage());
+                await _offlineCommandQueue.UpdateForRetry(workItem.ID, DateTime.UtcNow.AddMinutes(MinutesToDelayUntilNextSendAttempt), ex.GetBestRelevantMessage());
 
                 // If ct is cancelled here, the delay throws out of the catch and the error is not
                 // logged, though the retry is already saved.

@@ -334,8 +334,8 @@ public class SqliteCommandQueue : SqliteStorageBase, IOfflineCommandQueue
             FriendlyCommandName = reader.GetString(reader.GetOrdinal("FriendlyCommandName")),
             Endpoint = reader.GetString(reader.GetOrdinal("Endpoint")),
             BodyJson = reader.GetString(reader.GetOrdinal("BodyJson")),
-            DateCreated = DateTime.Parse(reader.GetString(reader.GetOrdinal("DateCreated"))),
-            DoNotSendBeforeDateTime = DateTime.Parse(reader.GetString(reader.GetOrdinal("DoNotSendBeforeDateTime"))),
+            DateCreated = DateTime.Parse(reader.GetString(reader.GetOrdinal("DateCreated")), null, System.Globalization.DateTimeStyles.RoundtripKind),
+            DoNotSendBeforeDateTime = DateTime.Parse(reader.GetString(reader.GetOrdinal("DoNotSendBeforeDateTime")), null, System.Globalization.DateTimeStyles.RoundtripKind),
             RetryCount = reader.GetInt32(reader.GetOrdinal("RetryCount")),
             LastError = reader.IsDBNull(reader.GetOrdinal("LastError")) 
                 ? null 
