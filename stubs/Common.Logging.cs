@@ -17,8 +17,8 @@ namespace TELTATRO.Common.Logging
         public static LogMetaData Create(string tenantCode = null, string correlationID = null, IEnumerable<string> tagList = null)
             => new() { TenantCode = tenantCode, CorrelationID = correlationID, Tags = tagList?.ToList() };
 
-        public static LogMetaData Create(string tenantCode, Guid correlationID, IEnumerable<string> tagList = null)
-            => Create(tenantCode, correlationID.ToString(), tagList);
+        public static LogMetaData Create(string tenantCode, Guid correlationID)
+            => Create(tenantCode, correlationID.ToString());
     }
 
     public class UserActivityEvent
