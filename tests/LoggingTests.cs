@@ -45,6 +45,8 @@ public class LoggingTests
         var store = app.Get<IOfflineLogStore>();
 
         app.Get<IErrorLogger>().AddToErrorLog(new string('x', 2500), LogMetaData.None);
+        // Loggers of earlier apps also log the faulted task, and may read their own device into the shared cache.
+        await TestApp.Until(async () => await store.GetCount() == 1);
         LeaveAFaultedTask();
         GC.Collect();
         GC.WaitForPendingFinalizers();
