@@ -30,7 +30,7 @@ public static class RetryPolicies
                     context.TryGetValue("TenantCode", out var tenantCode);
                     var logger = (IErrorLogger?)loggerObject;
                     logger?.AddToSystemLog($"Failed to update data, retry #{retryCount}.  {ex.Message}",
-                        LogMetaData.Create(Convert.ToString(tenantCode) ?? "UNKNOWN", Convert.ToString(correlationID))); 
+                        LogMetaData.Create(tenantCode?.ToString() ?? "UNKNOWN", correlationID?.ToString())); 
                 }     
         );
 

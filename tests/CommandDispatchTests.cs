@@ -79,16 +79,17 @@ public class CommandDispatchTests
         var processor = app.Get<ICommandQueueProcessor>();
         await queue.EnqueueHttpWork("ACME", TestApp.Api, "CreateNote", "notes", "{\"n\":\"good\"}");
         var bad = await queue.EnqueueHttpWork("ACME", TestApp.Api, "CreateNote", "notes", "{\"n\":\"bad\"}");
+        await queue.EnqueueHttpWork("ACME", TestApp.Api, "CreateNote", "notes", "{\"n\":\"bad\"}");
         var later = await queue.EnqueueHttpWork("ACME", TestApp.Api, "CreateNote", "later", "{}", DateTime.UtcNow.AddHours(1));
 
         var results = await processor.ProcessCommandsOnDemand();
 
-        Assert.Equal([true, false], results.Select(r => r.WasSuccessful));
+        Assert.Equal([true, false, false], results.Select(r => r.WasSuccessful));
         Assert.Equal(server.URL, results[0].SentToTargetURL);
         var failed = (await queue.GetAll()).Single(i => i.ID == bad);
         Assert.Equal((1, CommandProcessingStatus.FailedTemporarily), (failed.RetryCount, failed.Status));
         Assert.Contains("500", failed.LastError);
-        Assert.Equal(2, await queue.GetPendingCount());
+        Assert.Equal(3, await queue.GetPendingCount());
 
         // Not sent again before it is due.
         Assert.Empty(await processor.ProcessCommandsOnDemand());
@@ -96,10 +97,10 @@ public class CommandDispatchTests
         await queue.UpdateForRetry(bad, DateTime.UtcNow.AddSeconds(-1), failed.LastError);
         Assert.True((await processor.ProcessCommandsOnDemand()).Single().WasSuccessful);
 
-        // forceSend sends what is not due yet.
-        Assert.True((await processor.ProcessCommandsOnDemand(forceSendForAnytime: true)).Single().WasSuccessful);
+        // forceSend sends what is not due yet, the item waiting for its retry included.
+        Assert.Equal([true, true], (await processor.ProcessCommandsOnDemand(forceSendForAnytime: true)).Select(r => r.WasSuccessful));
         Assert.Equal(0, await queue.GetPendingCount());
-        Assert.Equal(["/notes", "/notes", "/notes", "/later"], server.Requests.Select(r => r.Path));
+        Assert.Equal(["/notes", "/notes", "/notes", "/notes", "/later", "/notes"], server.Requests.Select(r => r.Path));
         Assert.DoesNotContain(later, (await queue.GetAll()).Select(i => i.ID));
     }
 

@@ -1,3 +1,4 @@
+using Microsoft.Data.Sqlite;
 using Microsoft.Maui.Storage;
 using TELTATRO.MobileInfrastructure.OfflineData.Commands;
 
@@ -53,5 +54,26 @@ public class CommandQueueTests
         Assert.Equal(1, await queue.GetPendingCount());
         await queue.Clear();
         Assert.Equal(0, await queue.GetPendingCount());
+
+        // Two processors claiming at once on ready items each get one. While another connection
+        // holds the file, an enqueue holds the queue: both claims wait behind it, read the same
+        // first item, and the second loses the update.
+        for (var n = 0; n < 3; n++)
+            await queue.EnqueueHttpWork("ACME", TestApp.Api, "CreateNote", "notes", "{}");
+        using var holder = new SqliteConnection($"Data Source={Path.Combine(FileSystem.AppDataDirectory, "command_queue.db")}");
+        holder.Open();
+        using var hold = holder.CreateCommand();
+        hold.CommandText = "BEGIN EXCLUSIVE";
+        hold.ExecuteNonQuery();
+        var enqueue = Task.Run(() => queue.EnqueueHttpWork("ACME", TestApp.Api, "CreateNote", "notes", "{}"));
+        await Task.Delay(200);
+        var claiming = Task.WhenAll(Task.Run(() => queue.GetNextAvailableHttpWork("processor-5")), Task.Run(() => queue.GetNextAvailableHttpWork("processor-6")));
+        await Task.Delay(200);
+        hold.CommandText = "COMMIT";
+        hold.ExecuteNonQuery();
+        await enqueue;
+        var claims = await claiming;
+        Assert.DoesNotContain(null, claims);
+        Assert.NotEqual(claims[0].ID, claims[1].ID);
     }
 }

@@ -26,16 +26,28 @@ public class SharedRuleTests
         BackgroundWorkerPolicies.NumberOfRetries = 1;
         await Assert.ThrowsAsync<InvalidOperationException>(() => RetryPolicies.RetryPolicyGettingData.ExecuteAsync(Fail));
         await Assert.ThrowsAsync<InvalidOperationException>(() => BackgroundWorkerPolicies.RetryPolicyUpdatingData.ExecuteAsync(Fail));
-        BackgroundWorkerPolicies.NumberOfRetries = 3;
         Assert.Equal(2, attempts);
+
+        // A retry is logged before its wait; with no TenantCode in the context the tenant is "UNKNOWN".
+        RetryPolicies.NumberOfRetries = 2;
+        BackgroundWorkerPolicies.NumberOfRetries = 2;
+        var context = new Context { ["Logger"] = app.Get<IErrorLogger>() };
+        using var cancel = new CancellationTokenSource();
+        var retrying = Task.WhenAll(RetryPolicies.RetryPolicyGettingData.ExecuteAsync((_, _) => Fail(), context, cancel.Token),
+            BackgroundWorkerPolicies.RetryPolicyUpdatingData.ExecuteAsync((_, _) => Fail(), context, cancel.Token));
+        var store = app.Get<IOfflineLogStore>();
+        await TestApp.Until(async () => (await store.GetAll()).Count(e => e.Message == "Failed to update data, retry #1.  down") == 2);
+        cancel.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => retrying);
+        BackgroundWorkerPolicies.NumberOfRetries = 3;
+        Assert.All((await store.GetAll()).Where(e => e.Message.StartsWith("Failed to update data")), e => Assert.Equal(("UNKNOWN", null), (e.TenantCode, e.CorrelationID)));
         attempts = 0;
 
         var result = await RetryPolicies.RetryPolicyHandlingExceptions.ExecuteAsync(
             _ => ++attempts == 2 ? Task.FromResult("sent") : throw new HttpRequestException("refused"),
-            new Context { ["Logger"] = app.Get<IErrorLogger>() });
+            context);
 
         Assert.Equal("sent", result);
-        var store = app.Get<IOfflineLogStore>();
         await TestApp.Until(async () => (await store.GetAll()).Any(e => e.Message == "Failed to send/receive data, retry #1 -- refused"));
     }
 

@@ -34,7 +34,7 @@ namespace TELTATRO.MobileInfrastructure.BackgroundServices
                         
                         (oLogger as IErrorLogger)?.AddToSystemLog(
                             $"Failed to update data, retry #{retryCount}.  {ex.Message}",
-                            LogMetaData.Create(Convert.ToString(tenantCode) ?? "UNKNOWN", Convert.ToString(oCorrelationID)));
+                            LogMetaData.Create(tenantCode?.ToString() ?? "UNKNOWN", oCorrelationID?.ToString()));
                     });
             }
         }

@@ -194,6 +194,10 @@ namespace TELTATRO.MobileInfrastructure.CommandProcessing
                     if (cancellationToken.IsCancellationRequested)
                         break;
 
+                    // A forced send makes an item waiting for its retry due now, so it can be claimed.
+                    if (forceSendForAnytime)
+                        workItem.DoNotSendBeforeDateTime = DateTime.UtcNow;
+
                     var result = await ProcessGenericHttpWorkItem(workItem, cancellationToken);
                     results.Add(result);
                 }

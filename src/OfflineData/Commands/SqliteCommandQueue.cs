@@ -247,7 +247,8 @@ public class SqliteCommandQueue : SqliteStorageBase, IOfflineCommandQueue
             return await cmd.ExecuteNonQueryAsync() == 1;
         });
 
-        return claimed ? workItem : null;
+        // A lost update means another processor took that item; the next ready one is tried.
+        return claimed ? workItem : await GetNextAvailableHttpWork(processorId);
     }
 
     /// <summary>
