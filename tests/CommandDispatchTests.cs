@@ -71,6 +71,21 @@ public class CommandDispatchTests
     }
 
     [Fact]
+    public async Task Dispatch_QueuesNothing_WhenTheCallerCancelsTheRequest()
+    {
+        var release = new ManualResetEventSlim();
+        using var server = new Listener(_ => { release.Wait(5000); return (200, ""); });
+        var app = StartWithApi(server.URL);
+        using var cancel = new CancellationTokenSource(300);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            app.Get<ICommandDispatcher>().Send("ACME", TestApp.Api, "CreateNote", "notes", new { Text = "hello" }, cancel.Token));
+
+        release.Set();
+        Assert.Equal(0, await app.Get<IOfflineCommandQueue>().GetPendingCount());
+    }
+
+    [Fact]
     public async Task Processor_SendsReadyItems_AndRetriesFailuresOnceDue()
     {
         using var server = new Listener(r => (r.Body.Contains("bad") ? 500 : 200, ""));

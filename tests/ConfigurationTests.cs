@@ -72,6 +72,8 @@ public class ConfigurationTests
     [Theory]
     [InlineData(200, "<html>Bad gateway</html>")]
     [InlineData(200, "[]")]
+    [InlineData(200, "{\"error\":\"unknown tenant\"}")]
+    [InlineData(200, "[{\"error\":\"unknown tenant\"}]")]
     [InlineData(500, "")]
     public async Task Discovery_FallsBackToTheCache_WhenTheAnswerIsUnusable(int status, string answer)
     {
@@ -87,8 +89,18 @@ public class ConfigurationTests
         Assert.Null(await fresh.GetAppEnvironmentConfiguration("prod", "ACME", "field", "dev-1"));
     }
 
-    [Fact]
-    public async Task RedactedAnswer_KeepsTheCachedSecrets_AndLeavesTheCacheFile()
+    private const string Redacted = """
+        {"appEnvironmentConfigurationIdentifier":{"appCode":"field"},"authConfiguration":{"authClientSecret":"redacted"},
+         "serviceConfigurations":[{"serviceName":"Api","serviceAPIBaseURL":"http://127.0.0.1:1/","apiKey":"Runtime.SecretReferences.SR-1"},
+                                  {"serviceName":"Other","serviceAPIBaseURL":"http://127.0.0.1:1/","apiKey":"own-key"}],
+         "secretReferences":{"Api":"Runtime.SecretReferences.SR-1"}}
+        """;
+
+    [Theory]
+    [InlineData("{0}")]
+    [InlineData("[{0}]")]
+    [InlineData("{{\"data\":{0}}}")]
+    public async Task RedactedAnswer_KeepsTheCachedSecrets_AndLeavesTheCacheFile(string form)
     {
         using var server = new Listener(_ => (200, Bare));
         var app = StartWithDiscovery(server);
@@ -98,12 +110,7 @@ public class ConfigurationTests
             ServiceConfigurations = [new ServiceConfiguration { ServiceName = "Api", APIKey = "cached-key" }]
         });
         var fileBefore = File.ReadAllBytes(CacheFile);
-        server.Respond = _ => (200, """
-            {"appEnvironmentConfigurationIdentifier":{"appCode":"field"},"authConfiguration":{"authClientSecret":"redacted"},
-             "serviceConfigurations":[{"serviceName":"Api","serviceAPIBaseURL":"http://127.0.0.1:1/","apiKey":""},
-                                      {"serviceName":"Other","serviceAPIBaseURL":"http://127.0.0.1:1/","apiKey":"own-key"}],
-             "secretReferences":{"Api":"Runtime.SecretReferences.SR-1"}}
-            """);
+        server.Respond = _ => (200, string.Format(form, Redacted));
 
         var config = await app.Get<IConfigurationService>().GetAppEnvironmentConfiguration("prod", "ACME", "field", "dev-1");
 

@@ -49,6 +49,9 @@ public class OfflineCacheTests
         var info = await cache.GetCacheInfo<Site>();
         Assert.Equal(("Site", 2, false), (info.DataListName, info.RecordCount, info.IsExpired));
         Assert.Equal(2, (await cache.GetAllCacheInfo())["Site"].RecordCount);
+        // Saving one record replaces that record alone.
+        await cache.Save(new Site { ID = North.ID, Name = "North 2", Region = "A" });
+        Assert.Equal(["North 2", "South"], (await cache.GetAll<Site>()).Select(s => s.Name).Order());
 
         await cache.MarkAsPII<Site>(North.ID);
         Assert.Equal(1, await cache.PurgeUserData("ann"));

@@ -258,7 +258,7 @@ namespace TELTATRO.MobileInfrastructure.CommandProcessing
                 // The item leaves the queue only after a success status.
                 await _offlineCommandQueue.Delete(workItem.ID);
 
-                await Task.Delay(500, ct); // small pause between webhook calls
+                await Task.WhenAny(Task.Delay(500, ct)); // small pause between webhook calls; cancelling it does not throw
                 return CommandProcessingResult.CreateSuccessResult(targetRequestURL);
             }
             catch (Exception ex)
@@ -269,9 +269,8 @@ namespace TELTATRO.MobileInfrastructure.CommandProcessing
                 // ready at 10:02.
                 await _offlineCommandQueue.UpdateForRetry(workItem.ID, DateTime.UtcNow.AddMinutes(MinutesToDelayUntilNextSendAttempt), ex.GetBestRelevantMessage());
 
-                // If ct is cancelled here, the delay throws out of the catch and the error is not
-                // logged, though the retry is already saved.
-                await Task.Delay(500, ct); // optional pause
+                // A cancelled pause ends early without throwing, so the error is still logged and returned.
+                await Task.WhenAny(Task.Delay(500, ct)); // optional pause
                 _errorLogger.AddToErrorLog(ex, LogMetaData.Create(tenantCode, workItem.ID));
                 return CommandProcessingResult.CreateErrorResult(ex.Message, workItem, targetRequestURL);
             }

@@ -133,7 +133,8 @@ public class ConfigurationService : IConfigurationService
                 // Only the first element of an array is used; any further elements are ignored.
                 var rawJson = root[0].GetRawText();
                 
-                return JsonSerializer.Deserialize<AppEnvironmentConfiguration>(rawJson, _jsonOptions);
+                var first = JsonSerializer.Deserialize<AppEnvironmentConfiguration>(rawJson, _jsonOptions);
+                return IsValidConfig(first) ? first : null;
             }
 
              // Case 2: Response is an object — try direct deserialization first, then try wrapper properties
@@ -192,9 +193,10 @@ public class ConfigurationService : IConfigurationService
                 }
             }
 
-            // Nothing matched — attempt one last call and return whatever comes back
+            // Nothing matched — attempt one last call; a config that is not valid counts as none, so
+            // the cache is kept
             result = JsonSerializer.Deserialize<AppEnvironmentConfiguration>(responseJson, _jsonOptions);
-            return result;
+            return IsValidConfig(result) ? result : null;
         }
         catch (JsonException)
         {
@@ -225,16 +227,25 @@ public class ConfigurationService : IConfigurationService
         try
         {
             using var doc = JsonDocument.Parse(responseJson);
-            // Check both camelCase (JSON API) and PascalCase (C# API) variants
-            foreach (var prop in new[] { "secretReferences", "SecretReferences" })
+            var root = doc.RootElement;
+            // The references may stand beside the config in the first array element or in a
+            // wrapper property, where DeserializeConfig finds it, as well as in the root.
+            var elements = root.ValueKind == JsonValueKind.Array
+                ? root.EnumerateArray().Take(1)
+                : root.EnumerateObject().Select(p => p.Value).Prepend(root);
+            foreach (var element in elements.Where(e => e.ValueKind == JsonValueKind.Object))
             {
-                // Only a non-empty object counts; an empty object or a non-object value is treated
-                // as not redacted.
-                if (doc.RootElement.TryGetProperty(prop, out var srElem) &&
-                    srElem.ValueKind == JsonValueKind.Object &&
-                    srElem.EnumerateObject().Any())
+                // Check both camelCase (JSON API) and PascalCase (C# API) variants
+                foreach (var prop in new[] { "secretReferences", "SecretReferences" })
                 {
-                    return true;
+                    // Only a non-empty object counts; an empty object or a non-object value is treated
+                    // as not redacted.
+                    if (element.TryGetProperty(prop, out var srElem) &&
+                        srElem.ValueKind == JsonValueKind.Object &&
+                        srElem.EnumerateObject().Any())
+                    {
+                        return true;
+                    }
                 }
             }
         }
@@ -249,8 +260,8 @@ public class ConfigurationService : IConfigurationService
 
     /// <summary>
     /// Copies secret fields (APIKey, AuthClientSecret) from the cached config
-    /// into the freshly deserialized config, preserving any secret values that
-    /// were not redacted in the latest API response.
+    /// into the freshly deserialized config, restoring the secret values that
+    /// were redacted in the latest API response.
     /// </summary>
     private static void MergeSecretsFromCache(AppEnvironmentConfiguration cache, AppEnvironmentConfiguration fresh)
     {
@@ -259,8 +270,8 @@ public class ConfigurationService : IConfigurationService
             fresh.AuthConfiguration is not null &&
             !string.IsNullOrEmpty(cache.AuthConfiguration.AuthClientSecret))
         {
-            // The cached secret replaces the fresh one even when the fresh value is non-empty,
-            // unlike the API key rule below.
+            // The cached secret replaces the fresh one even when the fresh value is non-empty, as
+            // the API key rule below does.
             fresh.AuthConfiguration.AuthClientSecret = cache.AuthConfiguration.AuthClientSecret;
         }
 
@@ -269,11 +280,8 @@ public class ConfigurationService : IConfigurationService
         {
             foreach (var freshSvc in fresh.ServiceConfigurations)
             {
-                if (!string.IsNullOrEmpty(freshSvc.APIKey))
-                {
-                    continue; // Fresh has a real key — nothing to do
-                }
-
+                // A redacted response carries secret references in place of keys, so a non-empty
+                // fresh key is no real key either.
                 // Matching uses exact, case-sensitive ServiceName equality and takes the first
                 // match; services that exist only in the cache are not brought over.
                 var cachedSvc = cache.ServiceConfigurations.FirstOrDefault(c => c.ServiceName == freshSvc.ServiceName);

@@ -73,10 +73,13 @@ namespace TELTATRO.MobileInfrastructure.Configuration
                 dict.LoadFromXaml(xamlString);
 
                 // With no running Application there is nowhere to merge, so the parsed dictionary
-                // is dropped and false is returned.
+                // is dropped, the hash forgotten so the same markup applies later, and false is returned.
                 var merged = Application.Current?.Resources.MergedDictionaries;
                 if (merged == null)
+                {
+                    _xamlStringHash = 0;
                     return false;
+                }
 
                 // Remove previous dynamic dictionaries (optional)
                 if (replaceExisting)
@@ -136,6 +139,8 @@ namespace TELTATRO.MobileInfrastructure.Configuration
                     return;
 
                 RemovePreviousDynamicStyles(merged);
+                // Nothing is applied now, so the same markup may be loaded again.
+                _xamlStringHash = 0;
             }
             catch (Exception ex)
             {

@@ -16,6 +16,8 @@ public class MauiErrorLogger : IErrorLogger, IEventLogger, IDisposable
     /// </summary>
     private readonly IOfflineLogStore _offlineLogStore;
     private bool _disposed;
+    private EventHandler<UnobservedTaskExceptionEventArgs> _unobservedTaskExceptionHandler;
+    private UnhandledExceptionEventHandler _unhandledExceptionHandler;
 
     /// <summary>
     /// Messages longer than 2000 characters are cut and end with "...[TRUNCATED]", so the stored
@@ -29,8 +31,7 @@ public class MauiErrorLogger : IErrorLogger, IEventLogger, IDisposable
     public MauiErrorLogger(IOfflineLogStore offlineLogStore)
     {
         _offlineLogStore = offlineLogStore;
-        // The handlers are attached to process-wide events and are never detached, Dispose
-        // included. Each instance that is created adds another set of handlers.
+        // The handlers are attached to process-wide events until Dispose detaches them.
         SetupGlobalExceptionHandlers();
     }
 
@@ -273,7 +274,7 @@ public class MauiErrorLogger : IErrorLogger, IEventLogger, IDisposable
     private void SetupGlobalExceptionHandlers()
     {
         // Catch unhandled task exceptions
-        TaskScheduler.UnobservedTaskException += (sender, args) =>
+        TaskScheduler.UnobservedTaskException += _unobservedTaskExceptionHandler = (sender, args) =>
         {
             AddToErrorLog((Exception)args.Exception, "UnobservedTaskException", LogMetaData.None);
             // Marking the exception observed keeps an unobserved task exception from being
@@ -282,7 +283,7 @@ public class MauiErrorLogger : IErrorLogger, IEventLogger, IDisposable
         };
 
         // Catch unhandled domain exceptions (MAUI main thread exceptions)
-        AppDomain.CurrentDomain.UnhandledException += (sender, args) =>
+        AppDomain.CurrentDomain.UnhandledException += _unhandledExceptionHandler = (sender, args) =>
         {
             // ExceptionObject is an object and may be something other than an Exception; such
             // values are not logged.
@@ -333,13 +334,15 @@ public class MauiErrorLogger : IErrorLogger, IEventLogger, IDisposable
     #region Dispose
 
     /// <summary>
-    /// This only sets a flag; it does not release the store or the event handlers.
+    /// Detaches the process-wide handlers; it does not release the store.
     /// </summary>
     public void Dispose()
     {
         if (_disposed)
             return;
         _disposed = true;
+        TaskScheduler.UnobservedTaskException -= _unobservedTaskExceptionHandler;
+        AppDomain.CurrentDomain.UnhandledException -= _unhandledExceptionHandler;
     }
 
     #endregion

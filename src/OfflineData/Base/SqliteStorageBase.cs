@@ -41,17 +41,28 @@ public abstract class SqliteStorageBase
         var connection = new SqliteConnection($"Data Source={DatabasePath};Default Timeout={CommandTimeoutSeconds}");
         connection.Open();
 
-        // Enable WAL mode, increase busy timeout and optimize pragmas
-        using var pragma = connection.CreateCommand();
-        pragma.CommandTimeout = CommandTimeoutSeconds;
-        pragma.CommandText = $"PRAGMA busy_timeout={BusyTimeoutMilliseconds};";
-        pragma.ExecuteNonQuery();
-        pragma.CommandText = "PRAGMA journal_mode=WAL;";
-        pragma.ExecuteNonQuery();
-        pragma.CommandText = "PRAGMA temp_store=MEMORY;";
-        pragma.ExecuteNonQuery();
-        pragma.CommandText = "PRAGMA synchronous=NORMAL;";
-        pragma.ExecuteNonQuery();
+        // Enable WAL mode, increase busy timeout and optimize pragmas; a failing pragma closes the
+        // connection before the error reaches the caller
+        try
+        {
+            using var pragma = connection.CreateCommand();
+            pragma.CommandTimeout = CommandTimeoutSeconds;
+            pragma.CommandText = $"PRAGMA busy_timeout={BusyTimeoutMilliseconds};";
+            pragma.ExecuteNonQuery();
+            pragma.CommandText = "PRAGMA journal_mode=WAL;";
+            pragma.ExecuteNonQuery();
+            pragma.CommandText = "PRAGMA temp_store=MEMORY;";
+            pragma.ExecuteNonQuery();
+            pragma.CommandText = "PRAGMA synchronous=NORMAL;";
+            pragma.ExecuteNonQuery();
+        }
+        catch
+        {
+            // Cleared from the pool first, so disposing closes the file instead of keeping it for reuse.
+            SqliteConnection.ClearPool(connection);
+            connection.Dispose();
+            throw;
+        }
 
         return connection;
     }

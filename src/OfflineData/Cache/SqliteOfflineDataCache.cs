@@ -202,9 +202,31 @@ namespace TELTATRO.MobileInfrastructure.OfflineData.Cache
 			});
 		}
 
+		/// <summary>
+		/// Inserts or replaces this one item; the other items of its list stay, and so does its
+		/// PII flag.
+		/// </summary>
 		public async Task Save<T>(T item) where T : PersistableEntityMinimal
 		{
-			await Save<T>(new[] { item });
+			var dataListName = GetDataListName<T>();
+			var now = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff");
+
+			await ExecuteWithRetry(async connection =>
+			{
+				using var command = connection.CreateCommand();
+				command.CommandText = @"
+                    INSERT INTO CachedItems (ID, ItemType, ItemData, DataListName, DateCreated, DateUpdated, LastAccessedAt, HasPII)
+                    VALUES (@id, @itemType, @itemData, @dataListName, @now, @now, @now, 0)
+                    ON CONFLICT(ID) DO UPDATE SET ItemData = excluded.ItemData, DateUpdated = excluded.DateUpdated, LastAccessedAt = excluded.LastAccessedAt";
+				command.Parameters.AddWithValue("@id", item.ID.ToString());
+				command.Parameters.AddWithValue("@itemType", typeof(T).FullName);
+				command.Parameters.AddWithValue("@itemData", JsonConvert.SerializeObject(item));
+				command.Parameters.AddWithValue("@dataListName", dataListName);
+				command.Parameters.AddWithValue("@now", now);
+
+				await command.ExecuteNonQueryAsync();
+				return true;
+			});
 		}
 
 		public async Task Delete<T>(Guid id) where T : PersistableEntityMinimal

@@ -50,7 +50,7 @@ public class CommandDispatcher : ICommandDispatcher
 
         // Serializing before the try block means a body that cannot be serialized throws to the
         // caller instead of being queued for retry.
-        var json = JsonSerializer.Serialize(body);
+        var json = JsonSerializer.Serialize<object>(body);
         return await SendInternal(tenantCode, httpClientName, friendlyCommandName, endpoint, json, ct);
     }
 
@@ -106,6 +106,11 @@ public class CommandDispatcher : ICommandDispatcher
         {
             // Connection/timeout issues - queue immediately
             return await QueueForLater(tenantCode, httpClientName, friendlyCommandName, endpoint, bodyJson, httpEx.Message);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            // The caller cancelled: nothing is queued, and the cancellation reaches the caller
+            throw;
         }
         catch (TaskCanceledException)
         {

@@ -65,7 +65,8 @@ public class CommandSender : ICommandSender
         {
             // Each policy attempt builds a fresh client and content, because a StringContent
             // cannot be sent again once it has been posted.
-            return await RetryPolicies.RetryPolicyGettingData.ExecuteAsync(async () =>
+            // The token also ends the wait between attempts.
+            return await RetryPolicies.RetryPolicyGettingData.ExecuteAsync(async _ =>
             {
                 var httpClient = _runtimeHttpClientFactory.GetClient(httpClientName);
                 var content = new StringContent(bodyJson ?? string.Empty, System.Text.Encoding.UTF8, "application/json");
@@ -93,9 +94,9 @@ public class CommandSender : ICommandSender
                     HttpStatusCode = (int)response.StatusCode,
                     ErrorMessage = null
                 };
-            });
+            }, ct);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             _errorLogger.AddToSystemLog($"Failed to send command to {endpoint} after all retries. {ex.Message}", Common.Logging.LogMetaData.None);
 
