@@ -44,7 +44,7 @@ public static class ServiceCollectionExtensions
         // Core offline data storage
         services.AddSingleton<IOfflineDataCache>(sp => 
             new SqliteOfflineDataCache(
-                Path.Combine(appDataPath, "offline_cache.db"),
+                Path.Combine(appDataPath, StorageConstants.CacheDatabase),
                 sp.GetRequiredService<TELTATRO.Common.Logging.IErrorLogger>()));
         
         // Offline caching
@@ -56,7 +56,7 @@ public static class ServiceCollectionExtensions
         // Offline command queue
         services.AddSingleton<IOfflineCommandQueue>(sp =>
             new SqliteCommandQueue(
-                Path.Combine(appDataPath, "command_queue.db"),
+                Path.Combine(appDataPath, StorageConstants.CommandDatabase),
                 sp.GetRequiredService<TELTATRO.Common.Logging.IErrorLogger>()));
         
         // Command processing infrastructure
