@@ -133,10 +133,10 @@ public abstract class SqliteStorageBase
 
     protected bool IsCorruption(SqliteException ex)
     {
-        // Codes 11 and 26 cover SQLite's corrupt-database and not-a-database errors. The message
+        // These two codes cover SQLite's corrupt-database and not-a-database errors. The message
         // checks also catch corruption that is reported with a different code.
-        return ex.SqliteErrorCode == 11 || // SQLITE_CORRUPT
-               ex.SqliteErrorCode == 26 || // SQLITE_NOTADB
+        return ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_CORRUPT ||
+               ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_NOTADB ||
                ex.Message.Contains("malformed", StringComparison.OrdinalIgnoreCase) ||
                ex.Message.Contains("corrupt", StringComparison.OrdinalIgnoreCase);
     }
