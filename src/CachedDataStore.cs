@@ -61,14 +61,12 @@ namespace TELTATRO.MobileInfrastructure
 
         public async Task<T?> GetByID<T>(string dataStoreName, Guid id) where T : PersistableEntityMinimal, new()
         {
-            var dataListName = _tableNamingScheme.GetTableName<T>();
             await EnsureCachePopulated<T>(dataStoreName);
             return await _offlineDataCache.GetByID<T>(id);
         }
 
         public async Task<IEnumerable<T>> GetByField<T>(string dataStoreName, string fieldName, object value) where T : PersistableEntityMinimal, new()
         {
-            var dataListName = _tableNamingScheme.GetTableName<T>();
             await EnsureCachePopulated<T>(dataStoreName);
             return await _offlineDataCache.GetByField<T>(fieldName, value);
         }

@@ -70,8 +70,7 @@ public class LogSyncHostedService : IHostedService, IDisposable
             {
                 _isSyncing = true;
 
-                var result = await SyncLogsInternal(cancellationToken);
-                return result;
+                return await SyncLogsInternal(cancellationToken);
             }
             finally
             {

@@ -114,10 +114,9 @@ public sealed class DeviceRegistrationManager(IRuntimeHttpClientFactory runtimeH
     {
         // The device ID is trimmed before it goes into the route, and any non-success status
         // counts as inactive.
-        var response = await runtimeHttpClientFactory.GetClient(authServiceHttpClientName)
+        using var response = await runtimeHttpClientFactory.GetClient(authServiceHttpClientName)
             .PostAsJsonAsync($"api/devices/{deviceID.Trim()}/validate", new { });
 
-        using var _ = response;
         return response.IsSuccessStatusCode;
     }
 

@@ -276,7 +276,7 @@ public class MauiErrorLogger : IErrorLogger, IEventLogger, IDisposable
         // Catch unhandled task exceptions
         TaskScheduler.UnobservedTaskException += _unobservedTaskExceptionHandler = (sender, args) =>
         {
-            AddToErrorLog((Exception)args.Exception, "UnobservedTaskException", LogMetaData.None);
+            AddToErrorLog(args.Exception, "UnobservedTaskException", LogMetaData.None);
             // Marking the exception observed keeps an unobserved task exception from being
             // escalated by the runtime.
             args.SetObserved();
