@@ -74,7 +74,7 @@ public static class RuntimeHttpClientServiceExtensions
         var httpClientFactory = serviceProvider.GetRequiredService<IRuntimeHttpClientFactory>();
         var errorLogger = serviceProvider.GetRequiredService<TELTATRO.Common.Logging.IErrorLogger>();
         
-        return new TELTATRO.MobileInfrastructure.Auth.DynamicAuthDelegatingHandler(
+        return new DynamicAuthDelegatingHandler(
             httpClientFactory,
             clientName,
             serviceProvider,

@@ -14,8 +14,8 @@ namespace TELTATRO.MobileInfrastructure.Connectivity
 		private readonly INetworkStatusMonitor _connectionStatus;
 		private readonly NetworkStatusCheckOptions _networkStatusCheckOptions;
 		private readonly IErrorLogger _errorLogger;
-		private System.Threading.CancellationTokenSource? _probeCancellationTokenSource;
-		private System.Threading.Tasks.Task? _probeLoopTask;
+		private CancellationTokenSource? _probeCancellationTokenSource;
+		private Task? _probeLoopTask;
 		private bool _wasOfflineLastCheck = false;
 
 		public NetworkStatusCheckScheduler(
@@ -36,14 +36,14 @@ namespace TELTATRO.MobileInfrastructure.Connectivity
 			_connectionStatus.ConnectivityChanged += OnConnectivityChanged;
 
 			// Start probe loop
-			_probeCancellationTokenSource = new System.Threading.CancellationTokenSource();
+			_probeCancellationTokenSource = new CancellationTokenSource();
 			// We may change the URL we'll use to ping after the app is running,
 			// so I think we need to "queue up" a new token source each
 			// time the connection is re-established, and at app startup
 			// as well. 
 			_probeLoopTask = Probe(_probeCancellationTokenSource.Token);
 
-			await System.Threading.Tasks.Task.CompletedTask;
+			await Task.CompletedTask;
 		}
 
 		private void OnConnectivityChanged(object? sender, ConnectivityChangedEventArgs e)
@@ -52,7 +52,7 @@ namespace TELTATRO.MobileInfrastructure.Connectivity
 			{
 				// Came back online, restart probe
 				_probeCancellationTokenSource?.Cancel();
-				_probeCancellationTokenSource = new System.Threading.CancellationTokenSource();
+				_probeCancellationTokenSource = new CancellationTokenSource();
 				_probeLoopTask = Probe(_probeCancellationTokenSource.Token);
 			}
 			else
@@ -62,7 +62,7 @@ namespace TELTATRO.MobileInfrastructure.Connectivity
 			}
 		}
 
-		public async System.Threading.Tasks.Task Probe(System.Threading.CancellationToken cancellationToken)
+		public async Task Probe(CancellationToken cancellationToken)
 		{
 			TimeSpan currentBackoff = _networkStatusCheckOptions.OfflineBackoffInitial;
 
@@ -74,7 +74,7 @@ namespace TELTATRO.MobileInfrastructure.Connectivity
 					if (string.IsNullOrEmpty(_networkStatusCheckOptions.ProbeThisURL) || 
 					    _networkStatusCheckOptions.ProbeThisURL.Contains("placeholder.local"))
 					{
-						await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(5), cancellationToken);
+						await Task.Delay(TimeSpan.FromSeconds(5), cancellationToken);
 						continue;
 					}
 
@@ -111,9 +111,9 @@ namespace TELTATRO.MobileInfrastructure.Connectivity
 								_networkStatusCheckOptions.OfflineBackoffMax.TotalMilliseconds));
 					}
 
-					await System.Threading.Tasks.Task.Delay(interval, cancellationToken);
+					await Task.Delay(interval, cancellationToken);
 				}
-				catch (System.OperationCanceledException)
+				catch (OperationCanceledException)
 				{
 					break;
 				}
@@ -122,7 +122,7 @@ namespace TELTATRO.MobileInfrastructure.Connectivity
 					_errorLogger.AddToErrorLog(ex, "Probe loop error");
 					// After an unexpected error the loop waits 30 s. A cancellation during this
 					// wait escapes the loop and ends the task.
-					await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(30), cancellationToken);
+					await Task.Delay(TimeSpan.FromSeconds(30), cancellationToken);
 				}
 			}
 		}

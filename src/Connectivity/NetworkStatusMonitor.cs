@@ -25,10 +25,10 @@ public class NetworkStatusMonitor : INetworkStatusMonitor, IDisposable
 
     private readonly IConnectivity _connectivity;
     private readonly IErrorLogger _errorLogger;
-    private readonly System.Net.Http.IHttpClientFactory _httpClientFactory;
+    private readonly IHttpClientFactory _httpClientFactory;
     private bool _disposed;
 
-    public NetworkStatusMonitor(IConnectivity connectivity, IErrorLogger errorLogger, System.Net.Http.IHttpClientFactory httpClientFactory)
+    public NetworkStatusMonitor(IConnectivity connectivity, IErrorLogger errorLogger, IHttpClientFactory httpClientFactory)
     {
         _connectivity = connectivity;
         _errorLogger = errorLogger;

@@ -171,8 +171,8 @@ namespace TELTATRO.MobileInfrastructure.StartupExtensions
             }
 
             // Optional service. Apps that don't register it get no mobile auth configuration.
-            TELTATRO.MobileInfrastructure.Core.Identity.MobileBasicAuthConfiguration? configuredAuth =
-                serviceProvider.GetService<TELTATRO.MobileInfrastructure.Core.Identity.MobileBasicAuthConfiguration>();
+            MobileBasicAuthConfiguration? configuredAuth =
+                serviceProvider.GetService<MobileBasicAuthConfiguration>();
 
             if (configuredAuth is null)
             {
