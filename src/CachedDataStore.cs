@@ -18,7 +18,7 @@ namespace TELTATRO.MobileInfrastructure
     {
         private readonly IOfflineDataCache _offlineDataCache;
         private readonly IServiceProvider _serviceProvider;
-        private readonly INetworkStatusMonitor _connectivity;
+        private readonly INetworkStatusMonitor _networkStatusMonitor;
         private readonly IBackendDatabaseTableNamingScheme _tableNamingScheme;
         private readonly IErrorLogger _errorLogger;
         /// <summary>
@@ -31,13 +31,13 @@ namespace TELTATRO.MobileInfrastructure
             IErrorLogger errorLogger,
             IOfflineDataCache offlineDataCache,
             IServiceProvider serviceProvider,
-            INetworkStatusMonitor connectionStatusDetectorService,
+            INetworkStatusMonitor networkStatusMonitor,
             IBackendDatabaseTableNamingScheme tableNamingScheme)
         {
             _errorLogger = errorLogger;
             _offlineDataCache = offlineDataCache;
             _serviceProvider = serviceProvider;
-            _connectivity = connectionStatusDetectorService;
+            _networkStatusMonitor = networkStatusMonitor;
             _tableNamingScheme = tableNamingScheme;
         }
 
@@ -84,7 +84,7 @@ namespace TELTATRO.MobileInfrastructure
             try
             {
                 // Check if online
-                if (!_connectivity.IsOnline)
+                if (!_networkStatusMonitor.IsOnline)
                 {
                     result.ErrorMessage = "Device is offline";
                     return result;
@@ -135,7 +135,7 @@ namespace TELTATRO.MobileInfrastructure
             var neverCached = !cacheInfo.CachedAt.HasValue;
 
             // Fetch from API when: (1) never cached, or (2) cache expired and we're online
-            var needsRefresh = neverCached || (isExpired && _connectivity.IsOnline);
+            var needsRefresh = neverCached || (isExpired && _networkStatusMonitor.IsOnline);
             if (!needsRefresh)
             {
                 // Cache is valid and either we're offline or cache isn't expired
@@ -144,7 +144,7 @@ namespace TELTATRO.MobileInfrastructure
 
             // Only reachable when never cached, because the expired branch already required being
             // online. Logs and returns so the caller reads an empty cache.
-            if (!_connectivity.IsOnline)
+            if (!_networkStatusMonitor.IsOnline)
             {
                 if (neverCached)
                 {

@@ -11,18 +11,18 @@ public class CommandDispatcher : ICommandDispatcher
 {
     private readonly IOfflineCommandQueue _queue;
     private readonly ICommandSender _sender;
-    private readonly INetworkStatusMonitor _connectivity;
+    private readonly INetworkStatusMonitor _networkStatusMonitor;
     private readonly IErrorLogger _errorLogger;
 
     public CommandDispatcher(
         IOfflineCommandQueue queue,
         ICommandSender sender,
-        INetworkStatusMonitor connectivity,
+        INetworkStatusMonitor networkStatusMonitor,
         IErrorLogger errorLogger)
     {
         _queue = queue;
         _sender = sender;
-        _connectivity = connectivity;
+        _networkStatusMonitor = networkStatusMonitor;
         _errorLogger = errorLogger;
     }
 
@@ -66,7 +66,7 @@ public class CommandDispatcher : ICommandDispatcher
         CancellationToken ct = default)
     {
         // Check connectivity and decide immediately
-        if (!_connectivity.IsOnline)
+        if (!_networkStatusMonitor.IsOnline)
         {
             // Offline is decided from the monitor alone, with no request attempted, so the command
             // is queued straight away.
