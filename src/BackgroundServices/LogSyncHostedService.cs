@@ -122,10 +122,10 @@ public class LogSyncHostedService : IHostedService, IDisposable
             var unsyncedLogs = await _offlineLogStore.GetAll();
             // Every stored entry is sent in one request, oldest first; BATCH_SIZE does not limit
             // it.
-            var unsyncedLogsTemp = unsyncedLogs
+            var orderedLogs = unsyncedLogs
                 .OrderBy(x => x.DateCreated)
                 .ToArray();
-            if (unsyncedLogsTemp == null || unsyncedLogsTemp.Length == 0)
+            if (orderedLogs == null || orderedLogs.Length == 0)
                 return 0;
 
             var localDeviceRegistration = await _deviceRegistrationManager.GetLocalDeviceRegistration();
@@ -134,7 +134,7 @@ public class LogSyncHostedService : IHostedService, IDisposable
 
             // Only Error, Warning and Info entries are sent; other levels are still deleted after
             // a successful post.
-            var errorLogs = unsyncedLogsTemp
+            var errorLogs = orderedLogs
                 .Where(l => l.Level == LogLevel.Error)
                 .Select(l => new ExceptionLogRequest
                 {
@@ -147,7 +147,7 @@ public class LogSyncHostedService : IHostedService, IDisposable
                 })
                 .ToArray();
 
-            var warningLogs = unsyncedLogsTemp
+            var warningLogs = orderedLogs
                 .Where(l => l.Level == LogLevel.Warning)
                 .Select(l => new WarningLogRequest
                 {
@@ -159,7 +159,7 @@ public class LogSyncHostedService : IHostedService, IDisposable
                 })
                 .ToArray();
 
-            var infoLogs = unsyncedLogsTemp
+            var infoLogs = orderedLogs
                 .Where(l => l.Level == LogLevel.Info)
                 .Select(l => new InfoLogRequest
                 {
@@ -190,8 +190,8 @@ public class LogSyncHostedService : IHostedService, IDisposable
             if (response.IsSuccessStatusCode)
             {
                 // Delete the synced logs
-                await _offlineLogStore.DeleteSynced(unsyncedLogsTemp.Select(x => x.ID));
-                return unsyncedLogsTemp.Length;
+                await _offlineLogStore.DeleteSynced(orderedLogs.Select(x => x.ID));
+                return orderedLogs.Length;
             }
             else
             {
