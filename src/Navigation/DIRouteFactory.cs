@@ -60,7 +60,7 @@ public class DIRouteFactory : RouteFactory
         }
         catch (Exception ex)
         {
-            // The ArgumentNull exception thrown just above is also caught here and rewrapped. The
+            // The InvalidOperationException thrown just above is also caught here and rewrapped. The
             // original exception is not kept as InnerException, only its message.
             throw new InvalidOperationException(
                 $"Error creating page {_pageType.Name}: {ex.Message}. " +
