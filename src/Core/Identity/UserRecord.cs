@@ -22,10 +22,10 @@ public sealed class UserRecord
         {
             // Each read builds a new ExpandoObject, so edits to it do not change this record.
             var expando = new ExpandoObject();
-            ICollection<KeyValuePair<string, object>> expandoDB = expando;
+            ICollection<KeyValuePair<string, object>> expandoEntries = expando;
             foreach (var kvp in _additionalFields)
             {
-                expandoDB.Add(kvp);
+                expandoEntries.Add(kvp);
             }
             return expando;
         }
